@@ -14,6 +14,38 @@ using LiveStreamingServerNet.Rtmp.Internal;
 namespace Mediator
 {
     /// <summary>
+    /// Wrapper class for requests.
+    /// </summary>
+    /// <typeparam name="TRequest">Request type</typeparam>
+    /// <typeparam name="TResponse">Expected response type</typeparam>
+    [System.CodeDom.Compiler.GeneratedCode("Mediator.SourceGenerator", "3.0.0.0")]
+    [DebuggerNonUserCode]
+    [DebuggerStepThrough]
+    internal sealed class RequestClassHandlerWrapper<TRequest, TResponse> where TRequest : class, IRequest<TResponse>
+    {
+        private readonly MessageHandlerDelegate<TRequest, TResponse> _rootHandler;
+
+        public RequestClassHandlerWrapper(
+            IRequestHandler<TRequest, TResponse> concreteHandler,
+            IEnumerable<IPipelineBehavior<TRequest, TResponse>> pipelineBehaviours)
+        {
+            MessageHandlerDelegate<TRequest, TResponse> handler = concreteHandler.Handle;
+
+            foreach (var pipeline in pipelineBehaviours.Reverse())
+            {
+                var handlerCopy = handler;
+                var pipelineCopy = pipeline;
+                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
+            }
+
+            _rootHandler = handler;
+        }
+
+        public ValueTask<TResponse> Handle(TRequest request, CancellationToken cancellationToken)
+            => _rootHandler(request, cancellationToken);
+    }
+
+    /// <summary>
     /// Wrapper class for stream queries.
     /// </summary>
     /// <typeparam name="TRequest">Query type</typeparam>
@@ -81,8 +113,6 @@ namespace Mediator
     /// Interface describing a container probe used to inspect how the container resolves services.
     /// </summary>
     [System.CodeDom.Compiler.GeneratedCode("Mediator.SourceGenerator", "3.0.0.0")]
-    [DebuggerNonUserCode]
-    [DebuggerStepThrough]
     internal interface IContainerProbe
     {
     }
@@ -568,6 +598,32 @@ namespace Mediator
                 _state = UNINIT;
                 _value = default;
             }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCode("Mediator.SourceGenerator", "3.0.0.0")]
+    [DebuggerNonUserCode]
+    [DebuggerStepThrough]
+    public static class MediatorDependencyInjectionExtensions
+    {
+        public static IServiceCollection AddMediator(this IServiceCollection services)
+        {
+            const ServiceLifetime lifetime = Mediator.ServiceLifetime;
+            services.Add(new ServiceDescriptor(typeof(Mediator), typeof(Mediator), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IMediator), sp => sp.GetRequiredService<Mediator>(), lifetime));
+            services.Add(new ServiceDescriptor(typeof(ISender), sp => sp.GetRequiredService<Mediator>(), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IPublisher), sp => sp.GetRequiredService<Mediator>(), lifetime));
+            services.Add(new ServiceDescriptor(typeof(ContainerMetadata), typeof(ContainerMetadata), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IContainerProbe), typeof(ContainerProbe0), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IContainerProbe), typeof(ContainerProbe1), lifetime));
+            services.Add(new ServiceDescriptor(typeof(ForeachAwaitPublisher), typeof(ForeachAwaitPublisher), lifetime));
+
+            services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpChunkEvent, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpChunkEvent, RtmpEventConsumingResult>), lifetime));
+            services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpHandshakeC0Event, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpHandshakeC0Event, RtmpEventConsumingResult>), lifetime));
+            services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpHandshakeC1Event, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpHandshakeC1Event, RtmpEventConsumingResult>), lifetime));
+            services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpHandshakeC2Event, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpHandshakeC2Event, RtmpEventConsumingResult>), lifetime));
+
+            return services;
         }
     }
 }

@@ -1,0 +1,29 @@
+using Mediator;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace RtmpServer.Tests
+{
+    public class MediatorTests
+    {
+        private record UnhandledRequest : IRequest<int>;
+        private record UnhandledCommand : ICommand<int>;
+        private record UnhandledQuery : IQuery<int>;
+        private record SomeNotification : INotification;
+
+        [Fact]
+        public async Task Mediator_rejects_every_message_but_the_rtmp_events()
+        {
+            var mediator = new ServiceCollection().AddMediator().BuildServiceProvider().GetRequiredService<IMediator>();
+
+            await Assert.ThrowsAsync<ArgumentNullException>(() => mediator.Send((object)null!).AsTask());
+            await Assert.ThrowsAsync<InvalidMessageException>(() => mediator.Send(new object()).AsTask());
+            await Assert.ThrowsAsync<MissingMessageHandlerException>(() => mediator.Send((object)new UnhandledRequest()).AsTask());
+            await Assert.ThrowsAsync<MissingMessageHandlerException>(() => mediator.Send(new UnhandledRequest()).AsTask());
+            await Assert.ThrowsAsync<MissingMessageHandlerException>(() => mediator.Send(new UnhandledCommand()).AsTask());
+            await Assert.ThrowsAsync<MissingMessageHandlerException>(() => mediator.Send(new UnhandledQuery()).AsTask());
+            Assert.Throws<InvalidMessageException>(() => mediator.CreateStream(new object()));
+            await mediator.Publish(new SomeNotification());
+        }
+    }
+}
