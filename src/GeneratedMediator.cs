@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using LiveStreamingServerNet.Rtmp.Server.Internal.RtmpEvents;
+using LiveStreamingServerNet.Rtmp.Server.Internal.RtmpEventHandlers;
 using LiveStreamingServerNet.Rtmp.Internal;
 
 #nullable enable
@@ -617,6 +618,11 @@ namespace Mediator
             services.Add(new ServiceDescriptor(typeof(IContainerProbe), typeof(ContainerProbe0), lifetime));
             services.Add(new ServiceDescriptor(typeof(IContainerProbe), typeof(ContainerProbe1), lifetime));
             services.Add(new ServiceDescriptor(typeof(ForeachAwaitPublisher), typeof(ForeachAwaitPublisher), lifetime));
+
+            services.Add(new ServiceDescriptor(typeof(IRequestHandler<RtmpChunkEvent, RtmpEventConsumingResult>), typeof(RtmpChunkEventHandler), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IRequestHandler<RtmpHandshakeC0Event, RtmpEventConsumingResult>), typeof(RtmpHandshakeC0EventHandler), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IRequestHandler<RtmpHandshakeC1Event, RtmpEventConsumingResult>), typeof(RtmpHandshakeC1EventHandler), lifetime));
+            services.Add(new ServiceDescriptor(typeof(IRequestHandler<RtmpHandshakeC2Event, RtmpEventConsumingResult>), typeof(RtmpHandshakeC2EventHandler), lifetime));
 
             services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpChunkEvent, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpChunkEvent, RtmpEventConsumingResult>), lifetime));
             services.Add(new ServiceDescriptor(typeof(RequestClassHandlerWrapper<RtmpHandshakeC0Event, RtmpEventConsumingResult>), typeof(RequestClassHandlerWrapper<RtmpHandshakeC0Event, RtmpEventConsumingResult>), lifetime));

@@ -3,11 +3,11 @@ using Mediator;
 
 namespace LiveStreamingServerNet.Rtmp.Server.Internal.RtmpEvents
 {
-    internal record RtmpHandshakeC0Event : IRequest<RtmpEventConsumingResult>;
+    internal record RtmpHandshakeC0Event(RtmpClientSession Session) : IRequest<RtmpEventConsumingResult>;
 
-    internal record RtmpHandshakeC1Event : IRequest<RtmpEventConsumingResult>;
+    internal record RtmpHandshakeC1Event(RtmpClientSession Session) : IRequest<RtmpEventConsumingResult>;
 
-    internal record RtmpHandshakeC2Event : IRequest<RtmpEventConsumingResult>;
+    internal record RtmpHandshakeC2Event(RtmpClientSession Session) : IRequest<RtmpEventConsumingResult>;
 
-    internal record RtmpChunkEvent : IRequest<RtmpEventConsumingResult>;
+    internal record RtmpChunkEvent(RtmpClientSession Session) : IRequest<RtmpEventConsumingResult>;
 }

@@ -2,7 +2,7 @@ using Mediator;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
-namespace RtmpServer.Tests
+namespace RtmpServerTests
 {
     public class MediatorTests
     {
