@@ -578,11 +578,13 @@ namespace Mediator
                             SpinWait spinner = default;
                             while (Interlocked.Read(ref _state) < INITD)
                             {
+                                if (Interlocked.Read(ref _state) == UNINIT) return ValueSlow; //The generator threw: try again
                                 spinner.SpinOnce();
                             }
                             return _value;
                         case UNINIT:
-                            _value = _generator();
+                            try { _value = _generator(); }
+                            catch { Interlocked.Exchange(ref _state, UNINIT); throw; }
                             Interlocked.Exchange(ref _state, INITD);
                             return _value;
                         default: break;

@@ -1,3 +1,4 @@
+using LiveStreamingServerNet.Rtmp.Server.Internal.RtmpEvents;
 using Mediator;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -24,6 +25,11 @@ namespace RtmpServerTests
             await Assert.ThrowsAsync<MissingMessageHandlerException>(() => mediator.Send(new UnhandledQuery()).AsTask());
             Assert.Throws<InvalidMessageException>(() => mediator.CreateStream(new object()));
             await mediator.Publish(new SomeNotification());
+
+            // No logging is registered, so the handlers can't be resolved: each send fails, none hangs
+            for (var i = 0; i < 2; i++)
+                await Assert.ThrowsAsync<InvalidOperationException>(() =>
+                    Task.Run(() => mediator.Send(new RtmpHandshakeC0Event(null!)).AsTask()).WaitAsync(TimeSpan.FromSeconds(5)));
         }
     }
 }
