@@ -189,44 +189,44 @@ namespace Mediator
 
         public ValueTask<TResponse> Send<TResponse>(IRequest<TResponse> request, CancellationToken cancellationToken = default)
         {
-            if (request is RtmpChunkEvent msgOfRtmpEventConsumingResult)
+            if (request is RtmpChunkEvent chunkEvent)
             {
                 if (typeof(TResponse) == typeof(RtmpEventConsumingResult))
                 {
-                    var task = Send(msgOfRtmpEventConsumingResult, cancellationToken);
+                    var task = Send(chunkEvent, cancellationToken);
                     return Unsafe.As<ValueTask<RtmpEventConsumingResult>, ValueTask<TResponse>>(ref task);
                 }
 
                 return SendAsync(request, cancellationToken);
             }
 
-            if (request is RtmpHandshakeC0Event msgOfRtmpEventConsumingResult1)
+            if (request is RtmpHandshakeC0Event handshakeC0Event)
             {
                 if (typeof(TResponse) == typeof(RtmpEventConsumingResult))
                 {
-                    var task = Send(msgOfRtmpEventConsumingResult1, cancellationToken);
+                    var task = Send(handshakeC0Event, cancellationToken);
                     return Unsafe.As<ValueTask<RtmpEventConsumingResult>, ValueTask<TResponse>>(ref task);
                 }
 
                 return SendAsync(request, cancellationToken);
             }
 
-            if (request is RtmpHandshakeC1Event msgOfRtmpEventConsumingResult2)
+            if (request is RtmpHandshakeC1Event handshakeC1Event)
             {
                 if (typeof(TResponse) == typeof(RtmpEventConsumingResult))
                 {
-                    var task = Send(msgOfRtmpEventConsumingResult2, cancellationToken);
+                    var task = Send(handshakeC1Event, cancellationToken);
                     return Unsafe.As<ValueTask<RtmpEventConsumingResult>, ValueTask<TResponse>>(ref task);
                 }
 
                 return SendAsync(request, cancellationToken);
             }
 
-            if (request is RtmpHandshakeC2Event msgOfRtmpEventConsumingResult3)
+            if (request is RtmpHandshakeC2Event handshakeC2Event)
             {
                 if (typeof(TResponse) == typeof(RtmpEventConsumingResult))
                 {
-                    var task = Send(msgOfRtmpEventConsumingResult3, cancellationToken);
+                    var task = Send(handshakeC2Event, cancellationToken);
                     return Unsafe.As<ValueTask<RtmpEventConsumingResult>, ValueTask<TResponse>>(ref task);
                 }
 
@@ -239,27 +239,27 @@ namespace Mediator
 
         private async ValueTask<TResponse> SendAsync<TResponse>(IRequest<TResponse> request, CancellationToken cancellationToken = default)
         {
-            if (request is RtmpChunkEvent msgOfRtmpEventConsumingResult)
+            if (request is RtmpChunkEvent chunkEvent)
             {
-                var result = await Send(msgOfRtmpEventConsumingResult, cancellationToken);
+                var result = await Send(chunkEvent, cancellationToken);
                 return Unsafe.As<RtmpEventConsumingResult, TResponse>(ref result);
             }
 
-            if (request is RtmpHandshakeC0Event msgOfRtmpEventConsumingResult1)
+            if (request is RtmpHandshakeC0Event handshakeC0Event)
             {
-                var result = await Send(msgOfRtmpEventConsumingResult1, cancellationToken);
+                var result = await Send(handshakeC0Event, cancellationToken);
                 return Unsafe.As<RtmpEventConsumingResult, TResponse>(ref result);
             }
 
-            if (request is RtmpHandshakeC1Event msgOfRtmpEventConsumingResult2)
+            if (request is RtmpHandshakeC1Event handshakeC1Event)
             {
-                var result = await Send(msgOfRtmpEventConsumingResult2, cancellationToken);
+                var result = await Send(handshakeC1Event, cancellationToken);
                 return Unsafe.As<RtmpEventConsumingResult, TResponse>(ref result);
             }
 
-            if (request is RtmpHandshakeC2Event msgOfRtmpEventConsumingResult3)
+            if (request is RtmpHandshakeC2Event handshakeC2Event)
             {
-                var result = await Send(msgOfRtmpEventConsumingResult3, cancellationToken);
+                var result = await Send(handshakeC2Event, cancellationToken);
                 return Unsafe.As<RtmpEventConsumingResult, TResponse>(ref result);
             }
 
@@ -311,24 +311,24 @@ namespace Mediator
 
         public async ValueTask<object?> Send(object message, CancellationToken cancellationToken = default)
         {
-            if (message is RtmpChunkEvent msgOfRtmpEventConsumingResult)
+            if (message is RtmpChunkEvent chunkEvent)
             {
-                return await Send(msgOfRtmpEventConsumingResult, cancellationToken);
+                return await Send(chunkEvent, cancellationToken);
             }
 
-            if (message is RtmpHandshakeC0Event msgOfRtmpEventConsumingResult1)
+            if (message is RtmpHandshakeC0Event handshakeC0Event)
             {
-                return await Send(msgOfRtmpEventConsumingResult1, cancellationToken);
+                return await Send(handshakeC0Event, cancellationToken);
             }
 
-            if (message is RtmpHandshakeC1Event msgOfRtmpEventConsumingResult2)
+            if (message is RtmpHandshakeC1Event handshakeC1Event)
             {
-                return await Send(msgOfRtmpEventConsumingResult2, cancellationToken);
+                return await Send(handshakeC1Event, cancellationToken);
             }
 
-            if (message is RtmpHandshakeC2Event msgOfRtmpEventConsumingResult3)
+            if (message is RtmpHandshakeC2Event handshakeC2Event)
             {
-                return await Send(msgOfRtmpEventConsumingResult3, cancellationToken);
+                return await Send(handshakeC2Event, cancellationToken);
             }
 
             ThrowInvalidMessage(message, nameof(message));
