@@ -35,8 +35,7 @@ namespace Mediator
             foreach (var pipeline in pipelineBehaviours.Reverse())
             {
                 var handlerCopy = handler;
-                var pipelineCopy = pipeline;
-                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
+                handler = (message, cancellationToken) => pipeline.Handle(message, handlerCopy, cancellationToken);
             }
 
             _rootHandler = handler;
@@ -67,8 +66,7 @@ namespace Mediator
             foreach (var pipeline in pipelineBehaviours.Reverse())
             {
                 var handlerCopy = handler;
-                var pipelineCopy = pipeline;
-                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
+                handler = (message, cancellationToken) => pipeline.Handle(message, handlerCopy, cancellationToken);
             }
 
             _rootHandler = handler;
@@ -99,8 +97,7 @@ namespace Mediator
             foreach (var pipeline in pipelineBehaviours.Reverse())
             {
                 var handlerCopy = handler;
-                var pipelineCopy = pipeline;
-                handler = (message, cancellationToken) => pipelineCopy.Handle(message, handlerCopy, cancellationToken);
+                handler = (message, cancellationToken) => pipeline.Handle(message, handlerCopy, cancellationToken);
             }
 
             _rootHandler = handler;
